@@ -8,7 +8,7 @@ using System.Drawing;
 using CefSharp.WinForms;
 using CefSharp;
 using Quobject.SocketIoClientDotNet.Client;
-using Quobject.EngineIoClientDotNet.Client.Transport;
+using Quobject.EngineIoClientDotNet.Client.Transports;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Brinoren.Properties;
@@ -249,7 +249,7 @@ namespace Brinoren
                 JToken msg = data as JToken;
                 var title = msg.Value<string>("subject");
                 var text = msg.Value<string>("body");
-                PushNotification(title, text);
+                this.Invoke((Action)(() => PushNotification(title, text)));
                 return;
             });
         }
