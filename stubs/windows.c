@@ -2,8 +2,6 @@
  * time) and user32 FlashWindowEx. Built as libuser32.so; Mono finds the kernel32 functions through
  * LD_PRELOAD and user32.dll on LD_LIBRARY_PATH. A named event is an abstract Unix socket, so its
  * name vanishes with the process that made it, as a Windows event does. */
-#include <errno.h>
-#include <poll.h>
 #include <stddef.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -71,16 +69,13 @@ int ResetEvent(event_t *e)
     return 1;
 }
 
-/* Returns 0 once the event is set, and WAIT_FAILED once its handle is closed. */
+/* Returns 0 once the event is set, and WAIT_FAILED once its handle is closed or the runtime
+ * interrupts the call (the kernel restarts recv after the runtime's other signals). */
 unsigned int WaitForSingleObject(event_t *e, unsigned int milliseconds)
 {
-    struct pollfd p = { e->fd, POLLIN, 0 };
     char byte;
     while (!e->signalled) {
-        int ready = poll(&p, 1, -1);
-        if (ready < 0 && errno == EINTR)
-            continue; /* the runtime's signals interrupt the wait */
-        if (e->closed || ready < 0 || (p.revents & POLLNVAL) || recv(e->fd, &byte, 1, 0) != 1)
+        if (e->closed || recv(e->fd, &byte, 1, 0) != 1)
             return 0xFFFFFFFF;
         e->signalled = 1;
     }

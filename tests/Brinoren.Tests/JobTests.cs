@@ -307,15 +307,19 @@ namespace Brinoren.Tests
     }
 
     /// <summary>
-    /// Run by TrayExitEndsProgram: opens the window and clicks Exit in its tray menu.
+    /// Run by TrayExitEndsProgram: starts the program and clicks Exit in its tray menu.
     /// </summary>
     public static class TrayExit
     {
         public static void Main()
         {
-            var form = new BrinorenBrowser();
-            form.BeginInvoke((Action)JobTests.Field<NotifyIcon>(form, "_notifyIcon").ContextMenuStrip.Items[2].PerformClick);
-            Application.Run(form);
+            new Thread(() =>
+            {
+                JobTests.WaitFor(() => Application.OpenForms.Count > 0);
+                var form = Application.OpenForms[0];
+                form.Invoke((Action)JobTests.Field<NotifyIcon>(form, "_notifyIcon").ContextMenuStrip.Items[2].PerformClick);
+            }) { IsBackground = true }.Start();
+            typeof(BrinorenBrowser).Assembly.EntryPoint.Invoke(null, null);
             Environment.Exit(1);
         }
     }
