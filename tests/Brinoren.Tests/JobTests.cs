@@ -307,7 +307,8 @@ namespace Brinoren.Tests
     }
 
     /// <summary>
-    /// Run by TrayExitEndsProgram: starts the program and clicks Exit in its tray menu.
+    /// Run by TrayExitEndsProgram: starts the program and clicks Exit in its tray menu once the page
+    /// is up (Mono's Exit can hang while another thread runs a static constructor).
     /// </summary>
     public static class TrayExit
     {
@@ -315,7 +316,8 @@ namespace Brinoren.Tests
         {
             new Thread(() =>
             {
-                JobTests.WaitFor(() => Application.OpenForms.Count > 0);
+                JobTests.WaitFor(() => Application.OpenForms.Count > 0 && JobTests.Field<string>(Application.OpenForms[0], "_currentAddress") != null);
+                Thread.Sleep(2000);
                 var form = Application.OpenForms[0];
                 form.Invoke((Action)JobTests.Field<NotifyIcon>(form, "_notifyIcon").ContextMenuStrip.Items[2].PerformClick);
             }) { IsBackground = true }.Start();
