@@ -165,14 +165,16 @@ namespace Brinoren.Tests
         {
             this.Open();
             var icon = Field<NotifyIcon>(this.form, "_notifyIcon");
+            this.OnUi(() => this.form.WindowState = FormWindowState.Minimized);
+            WaitFor(() => Run("xprop", "-name Brinoren _NET_WM_STATE").Contains("HIDDEN"));
+            this.OnUi(() => Invoke(icon, typeof(NotifyIcon), "OnDoubleClick"));
+            WaitFor(() => this.OnUi(() => this.form.WindowState) != FormWindowState.Minimized);
+            this.Settle();
             this.OnUi(this.form.Hide);
             var loaded = this.loads;
             this.OnUi(icon.ContextMenuStrip.Items[0].PerformClick);
             Assert.True(this.OnUi(() => this.form.Visible));
             WaitFor(() => this.loads > loaded);
-            this.OnUi(() => this.form.WindowState = FormWindowState.Minimized);
-            this.OnUi(() => Invoke(icon, typeof(NotifyIcon), "OnDoubleClick"));
-            Assert.NotEqual(FormWindowState.Minimized, this.OnUi(() => this.form.WindowState));
         }
 
         [Fact]
