@@ -192,11 +192,11 @@ namespace CefSharp.WinForms
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
-            var model = new MenuModel("Back", "Forward", "Reload");
             if (e.Button != MouseButtons.Right)
             {
                 return;
             }
+            var model = new MenuModel("Back", "Forward", "Reload");
             this.MenuHandler?.OnBeforeContextMenu(this, null, null, null, model);
             if (model.Count == 0)
             {
