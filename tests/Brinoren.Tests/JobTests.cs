@@ -135,7 +135,10 @@ namespace Brinoren.Tests
             this.OnUi(() => this.form.WindowState = FormWindowState.Normal);
             WaitFor(() => this.Count($"notification token={token} close=True") == 1);
             Thread.Sleep(1000);
-            Assert.Equal(2, this.standIn.Lines.Count(l => l.StartsWith($"notification token={token}")));
+            lock (this.standIn.Lines)
+            {
+                Assert.Equal(2, this.standIn.Lines.Count(l => l.StartsWith($"notification token={token}")));
+            }
         }
 
         [Fact]
