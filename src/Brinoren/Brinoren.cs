@@ -94,6 +94,7 @@ namespace Brinoren
         private ChromiumWebBrowser _browser;
         private Socket _socket;
         private NotifyIcon _notifyIcon;
+        private System.Windows.Forms.Timer _reloadTimer;
         private System.ComponentModel.IContainer components;
 
         public BrinorenBrowser()
@@ -126,6 +127,8 @@ namespace Brinoren
 
 
             this.Deactivate += BrinorenBrowser_Deactivate;
+            _reloadTimer = new System.Windows.Forms.Timer { Interval = 500 };
+            _reloadTimer.Tick += BrinorenBrowser_Resize;
             this.Resize += BrinorenBrowser_Resize;
             // Showing the window can raise Activated, which already switches notifications off;
             // the next line then forces off in any case.
@@ -164,10 +167,18 @@ namespace Brinoren
         private void BrinorenBrowser_Resize(object sender, EventArgs e)
         {
             // Minimising turns notifications on; any other resize reloads the page and turns them
-            // off. Reload errors are ignored.
+            // off once the resizing has paused: a drag raises Resize many times, each one restarts
+            // the timer, and its tick comes back here. Reload errors are ignored.
+            _reloadTimer.Stop();
             if (this.WindowState == FormWindowState.Minimized)
             {
                 TurnNotification(State.on);
+                return;
+            }
+
+            if (sender != _reloadTimer)
+            {
+                _reloadTimer.Start();
                 return;
             }
 
@@ -234,6 +245,9 @@ namespace Brinoren
                 if (_socket != null) this.LogOut();
                 return;
             }
+
+            // A new token replaces the connection of the old one.
+            if (_socket != null) this.LogOut();
 
             // The token and client type go to the server in the connection query string.
             var queryPara = new Dictionary<string, string> { { "token", token }, { "client", "desktop" } };
@@ -360,9 +374,9 @@ namespace Brinoren
                     token = (string)response.Result;
                 }
                 // Only a changed token reconnects, so reloads with the same login reuse the
-                // socket.
-                if (token == _token) return;
-                _token = token;
+                // socket. The exchange reads and writes _token at once, so that of several loads
+                // that end together only one sees the change.
+                if (System.Threading.Interlocked.Exchange(ref _token, token) == token) return;
                 this.TokenChanged(token);
             });
         }

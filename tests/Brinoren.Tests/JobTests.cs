@@ -114,16 +114,19 @@ namespace Brinoren.Tests
         }
 
         [Fact]
-        public void SameTokenKeepsConnectionAndSignOutClosesIt()
+        public void SameTokenKeepsConnectionNewTokenReplacesItAndSignOutClosesIt()
         {
             var token = this.SignInAndOpen("bob");
             var socket = Field<object>(this.form, "_socket");
             this.Reload();
             Assert.Same(socket, Field<object>(this.form, "_socket"));
             Assert.Equal(1, this.Count($"connect token={token} client=desktop"));
+            var next = Get("signin?user=eve");
+            this.Reload();
+            WaitFor(() => this.Count($"connect token={next} client=desktop") == 1 && this.Count($"disconnect token={token}") == 1);
             Get("signout");
             this.Reload();
-            WaitFor(() => Field<object>(this.form, "_socket") == null && this.Count($"disconnect token={token}") == 1);
+            WaitFor(() => Field<object>(this.form, "_socket") == null && this.Count($"disconnect token={next}") == 1);
         }
 
         [Fact]
@@ -198,12 +201,18 @@ namespace Brinoren.Tests
         }
 
         [Fact]
-        public void ResizeReloadsPage()
+        public void ResizeReloadsPageOnceResizingHasPaused()
         {
             this.Open();
             var loaded = this.loads;
-            this.OnUi(() => this.form.Size = new Size(640, 480));
+            for (var width = 600; width <= 680; width += 20)
+            {
+                this.OnUi(() => this.form.Size = new Size(width, 480));
+                Thread.Sleep(100);
+            }
             WaitFor(() => this.loads > loaded);
+            this.Settle();
+            Assert.Equal(loaded + 1, this.loads);
         }
 
         [Fact]
