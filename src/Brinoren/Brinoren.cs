@@ -108,7 +108,7 @@ namespace Brinoren
 
                 ContextMenuStrip = new ContextMenuStrip(),
                 Icon = Resources.BrinorenWhite,
-                Text = $"Brinoren",
+                Text = "Brinoren",
                 Visible = true
             };
             _notifyIcon.ContextMenuStrip.Items.Add(
@@ -334,7 +334,7 @@ namespace Brinoren
         {
 
             var token = "";
-            var getUserToken = string.Format("document.getElementsByName('chat-token')[0].content;");
+            var getUserToken = "document.getElementsByName('chat-token')[0].content;";
            
             // A blank main-frame document means the portal did not load, so the local index.html
             // in the working directory is loaded instead.
