@@ -355,9 +355,7 @@ namespace Brinoren
                             {
                                 MessageBox.Show("baylus");
                             }
-                            var myUri = new Uri(path + "\\index.html");
-                            string result = myUri.AbsoluteUri;
-                            _browser.Load(result);
+                            _browser.Load(new Uri(path + "\\index.html").AbsoluteUri);
                         }
 
                     });
